@@ -35,7 +35,7 @@ static void para8(const uint16_t *s, char *o)
 
 int EnumPrintersW(uint32_t flags, uint16_t *servidor, uint32_t nivel, uint8_t *buf, uint32_t tamanho, uint32_t *precisa, uint32_t *quantos)
 {
-    static char nomes[64][256];
+    char nomes[64][256];
     int n = 0;
     size_t total = 0;
     struct stat st;
