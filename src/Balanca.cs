@@ -64,7 +64,7 @@ public class Balanca : IDisposable
                     sb.Append(txt);
                     if (sb.Length > 400) sb.Remove(0, sb.Length - 200);
                     var p = Interpretar(sb.ToString(), c.BalancaProtocolo);
-                    if (p != null) { sb.Clear(); Emitir(p.Kg - tara, p.Estavel, true); }
+                    if (p != null) { sb.Remove(0, c.BalancaProtocolo == "continuo" ? sb.ToString().LastIndexOfAny(['\r', '\n']) + 1 : sb.Length); Emitir(p.Kg - tara, p.Estavel, true); }
                 }
             }
             catch (OperationCanceledException) { return; }
@@ -99,7 +99,7 @@ public class Balanca : IDisposable
             return new Peso(int.Parse(dig) / 1000.0, true, true);
         }
         // modo contínuo
-        foreach (var l in s.Split('\r', '\n').Reverse())
+        foreach (var l in s.Split('\r', '\n').SkipLast(protocolo == "continuo" ? 1 : 0).Reverse())
         {
             var m = Regex.Match(l, @"(-?\d+[.,]\d{2,3})");
             if (m.Success && double.TryParse(m.Value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var kg))
@@ -134,6 +134,7 @@ public class Balanca : IDisposable
 public class Leitor : IDisposable
 {
     private SerialPort? porta;
+    private string resto = "";
     public event Action<string>? Codigo;
 
     public void Iniciar(string nome)
@@ -147,7 +148,9 @@ public class Leitor : IDisposable
             {
                 try
                 {
-                    foreach (var l in porta!.ReadExisting().Split('\r', '\n'))
+                    var partes = (resto + porta!.ReadExisting()).Split('\r', '\n');
+                    resto = partes[^1];
+                    foreach (var l in partes[..^1])
                     {
                         var t = l.Trim();
                         if (t.Length >= 3) Codigo?.Invoke(t);

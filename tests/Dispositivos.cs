@@ -35,6 +35,7 @@ public class Dispositivos
     [InlineData("ST,GS,  2.500kg\r\n", "continuo", 2.5, true)]
     [InlineData("ST,GS, 1500.00 g\r\n", "continuo", 1.5, true)]
     [InlineData("US,GS,  2.500kg\r\n", "continuo", 2.5, false)]
+    [InlineData("ST,GS,  2.500kg\r\nST,GS,  1.23", "continuo", 2.5, true)]
     public void Interpretar(string s, string protocolo, double? kg, bool estavel)
     {
         var p = Balanca.Interpretar(s, protocolo);
@@ -56,13 +57,13 @@ public class Dispositivos
             try
             {
                 while (pty.B.IsOpen)
-                    if (protocolo == "continuo") { pty.B.Write("ST,GS,  2.500kg\r\n"); Thread.Sleep(200); }
-                    else if (pty.B.ReadByte() == 5) pty.B.Write("\u0002 02500\u0003");
+                    if (protocolo == "continuo") { pty.B.Write("ST,GS,  12.500kg\r\nST,GS,  1"); Thread.Sleep(200); pty.B.Write("2.500kg\r\n"); Thread.Sleep(200); }
+                    else if (pty.B.ReadByte() == 5) pty.B.Write("\u0002 12500\u0003");
             }
             catch (Exception) { }
         }) { IsBackground = true }.Start();
         b.Iniciar(new Config { BalancaPorta = pty.A, BalancaProtocolo = protocolo });
-        Assert.Equal([false, false, true], pesos.GetConsumingEnumerable(new CancellationTokenSource(10000).Token).Take(3).Select(p => p.Kg == 2.5 && p.Ok ? p.Estavel : (bool?)null));
+        Assert.Equal([false, false, true], pesos.GetConsumingEnumerable(new CancellationTokenSource(10000).Token).Take(3).Select(p => p.Kg == 12.5 && p.Ok ? p.Estavel : (bool?)null));
     }
 
     [Fact]
@@ -90,7 +91,9 @@ public class Dispositivos
         var codigos = new BlockingCollection<string>();
         l.Codigo += codigos.Add;
         l.Iniciar(pty.A);
-        pty.B.Write("12\r7891234567895\r");
+        pty.B.Write("12\r789123");
+        Thread.Sleep(300);
+        pty.B.Write("4567895\r");
         Assert.True(codigos.TryTake(out var c, 5000));
         Assert.Equal("7891234567895", c);
     }
