@@ -47,7 +47,7 @@ public static class Impressora
         else
         {
             if (string.IsNullOrEmpty(c.Impressora)) throw new Exception("Nenhuma impressora escolhida no agente.");
-            if (!OpenPrinter(c.Impressora!, out nint h, nint.Zero)) throw new Exception("Impressora não encontrada: " + c.Impressora);
+            if (!OpenPrinter(c.Impressora, out nint h, nint.Zero)) throw new Exception("Impressora não encontrada: " + c.Impressora);
             nint ptr = Marshal.AllocCoTaskMem(dados.Length);
             try
             {
